@@ -114,6 +114,7 @@ namespace SerialInterfaceService
             string pathWMI = "MSSerial_PortName";
             string fullPathWMI = scopeWMI + ":" + pathWMI;
             ManagementClass cl = new ManagementClass(fullPathWMI);
+            _currentPort.Clear();
 
             // collect mx_tty device
             foreach (ManagementObject item in cl.GetInstances())
@@ -165,7 +166,7 @@ namespace SerialInterfaceService
                     {
                         if (rk.GetValue(port) == null)
                         {                         //no value in registry, take the default mode from json file
-                            switch (_jsonReader[_model.modelName][_model.serialNumber]["DEFAULT_MODE"][i_count][port])
+                            switch ((string)_jsonReader[_model.modelName][_model.serialNumber]["DEFAULT_MODE"][i_count][port])
                             {
                                 case "RS-232":
                                     value = 0;
