@@ -89,9 +89,9 @@ namespace SerialInterfaceService
             {
                 string[] arrayoptions = (string[])word["ConfigOptions"];
                 int matching = 1;
-                // An entry at index 1 shorter than five characters counts as absent, so index 0 is
-                // used instead.
-                if (arrayoptions[1].Length < 5)      //No ConfigOptions (array index 1)
+                // An entry at index 1 that is missing or shorter than five characters counts as
+                // absent, so index 0 is used instead.
+                if (arrayoptions.Length < 2 || arrayoptions[1].Length < 5)      //No ConfigOptions (array index 1)
                 {
                     matching = 0;
                 }
@@ -137,7 +137,10 @@ namespace SerialInterfaceService
             string file = $@".\MxspProfile\MxspProfile[{_model.modelName}].json";
 
             try {
-                data = new StreamReader(file).ReadToEnd();
+                using (StreamReader reader = new StreamReader(file))
+                {
+                    data = reader.ReadToEnd();
+                }
             }
             catch (Exception) {}
             return data;

@@ -74,7 +74,6 @@ namespace SerialInterfaceService.Tests
 
         /// <summary>
         /// Two present ports (one port between them matches neither pattern), three settable profile ports, COM2 saved as RS-422.
-        /// The service leaves a profile open once read, so each test names its own model.
         /// </summary>
         private static void TwoOfThreePorts(string model)
         {
@@ -126,6 +125,7 @@ namespace SerialInterfaceService.Tests
         /// <summary>
         /// A short ConfigOptions entry at index 1 makes index 0 name the model; its variant SERIAL3 is missing,
         /// so SERIAL0 is read; COM2's METHOD is "null", so only COM1 of the three present ports is set.
+        /// A lone ConfigOptions entry names the model too.
         /// </summary>
         [Fact]
         public void ModelVariantAndUnsettablePortRules()
@@ -135,6 +135,9 @@ namespace SerialInterfaceService.Tests
                 'METHOD': [ { 'COM1': 'uart' }, { 'COM2': 'null' } ], 'DEFAULT_MODE': [ { 'COM1': 'RS-232' }, { 'COM2': 'RS-232' } ] } } }");
             NewKey().Close();
 
+            Assert.Equal(new[] { "SetUartMode(0, 0)" }, Printed(() => new Service().Start()));
+
+            Wmi(new[] { "RULESMODEL0" }, @"ACPI\PNP0501\0");
             Assert.Equal(new[] { "SetUartMode(0, 0)" }, Printed(() => new Service().Start()));
         }
     }
