@@ -15,7 +15,7 @@ namespace SerialInterfaceService
     {
         private ModelInfo _model;
         private List<string> _currentPort = new List<string>();
-        private dynamic _jsonReader = null;
+        private dynamic _profile = null;
         private string[] _jsonPort = null;
         private IContainer components = null;
         public SerialInterfaceService()
@@ -66,13 +66,13 @@ namespace SerialInterfaceService
 
             // read file
             string data = ReadJson();
-            _jsonReader = JToken.Parse(data);
+            _profile = JToken.Parse(data);
             // A variant missing from the profile falls back to the SERIAL0 entry.
-            if ((JToken)_jsonReader[_model.modelName][_model.serialNumber] == null)
+            if ((JToken)_profile[_model.modelName][_model.serialNumber] == null)
             {
                 _model.serialNumber = "SERIAL0";
             }
-            _jsonPort = _jsonReader[_model.modelName][_model.serialNumber]["UART_PORTS"].ToObject<string[]>();
+            _jsonPort = _profile[_model.modelName][_model.serialNumber]["UART_PORTS"].ToObject<string[]>();
 
             InitPortMode();
         }
@@ -85,9 +85,9 @@ namespace SerialInterfaceService
             _model.modelName = "";
             _model.serialNumber = "";
             ManagementObjectSearcher s = new ManagementObjectSearcher("Select * from Win32_BaseBoard");
-            foreach (ManagementObject word in s.Get())
+            foreach (ManagementObject baseBoard in s.Get())
             {
-                string[] arrayoptions = (string[])word["ConfigOptions"];
+                string[] arrayoptions = (string[])baseBoard["ConfigOptions"];
                 int matching = 1;
                 // An entry at index 1 that is missing or shorter than five characters counts as
                 // absent, so index 0 is used instead.
@@ -165,11 +165,11 @@ namespace SerialInterfaceService
                     // A METHOD value of "null" marks a port with no settable mode. It is skipped
                     // without advancing the index, so METHOD and DEFAULT_MODE are read by count of
                     // configured ports, not by position in UART_PORTS.
-                    if (!((string)_jsonReader[_model.modelName][_model.serialNumber]["METHOD"][i_count][port]).Equals("null"))         // to deal port number, but no mode
+                    if (!((string)_profile[_model.modelName][_model.serialNumber]["METHOD"][i_count][port]).Equals("null"))         // to deal port number, but no mode
                     {
                         if (rk.GetValue(port) == null)
                         {                         //no value in registry, take the default mode from json file
-                            switch ((string)_jsonReader[_model.modelName][_model.serialNumber]["DEFAULT_MODE"][i_count][port])
+                            switch ((string)_profile[_model.modelName][_model.serialNumber]["DEFAULT_MODE"][i_count][port])
                             {
                                 case "RS-232":
                                     value = 0;
